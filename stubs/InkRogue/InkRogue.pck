@@ -1,0 +1,1 @@
+Stand-in for InkRogue.pck, the game data that Godot exports beside InkRogue.exe.
