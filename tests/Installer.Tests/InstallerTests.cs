@@ -30,8 +30,12 @@ public class InstallerTests
         {
             Assert.Equal(5, zip.Entries.Count);
             foreach (ZipArchiveEntry e in zip.Entries)
-                using (StreamReader r = new StreamReader(e.Open()))
-                    Assert.Equal(r.ReadToEnd(), File.ReadAllText(Path.Combine(folder, e.Name)));
+                using (Stream entry = e.Open())
+                using (MemoryStream bytes = new MemoryStream())
+                {
+                    entry.CopyTo(bytes);
+                    Assert.Equal(bytes.ToArray(), File.ReadAllBytes(Path.Combine(folder, e.Name)));
+                }
         }
         Assert.False(Directory.Exists(Path.Combine(folder, ".inkrogue-update")));
     }
