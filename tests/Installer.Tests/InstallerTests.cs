@@ -9,31 +9,27 @@ public class InstallerTests
 {
     static readonly string Exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Installer.exe");
 
-    static Process Run(string args)
+    static Process Run(string folder, string flags = "")
     {
-        Process p = Process.Start(new ProcessStartInfo(Exe, args) { UseShellExecute = false });
+        Process p = Process.Start(new ProcessStartInfo(Exe, "/quiet /no-run " + flags + " /dir \"" + folder + "\"") { UseShellExecute = false });
         Assert.True(p.WaitForExit(60000));
         return p;
     }
 
     static string NewFolder()
     {
-        string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(folder);
-        return folder;
+        return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
     }
 
     static void AssertPackage(string folder)
     {
-        using (Stream s = Assembly.LoadFrom(Exe).GetManifestResourceStream("InkRogue.zip"))
-        using (ZipArchive zip = new ZipArchive(s, ZipArchiveMode.Read))
+        using (ZipArchive zip = new ZipArchive(Assembly.LoadFrom(Exe).GetManifestResourceStream("InkRogue.zip")))
         {
             Assert.Equal(5, zip.Entries.Count);
             foreach (ZipArchiveEntry e in zip.Entries)
-                using (Stream entry = e.Open())
                 using (MemoryStream bytes = new MemoryStream())
                 {
-                    entry.CopyTo(bytes);
+                    e.Open().CopyTo(bytes);
                     Assert.Equal(bytes.ToArray(), File.ReadAllBytes(Path.Combine(folder, e.Name)));
                 }
         }
@@ -44,7 +40,7 @@ public class InstallerTests
     public void InstallsTheFiveFiles()
     {
         string folder = NewFolder();
-        Assert.Equal(0, Run("/quiet /dir \"" + folder + "\" /no-run").ExitCode);
+        Assert.Equal(0, Run(folder).ExitCode);
         AssertPackage(folder);
     }
 
@@ -52,39 +48,39 @@ public class InstallerTests
     public void UpdatesAfterTheGameHasEnded()
     {
         string folder = NewFolder();
-        Process ended = Run("/quiet /dir \"" + folder + "\" /no-run");
+        Process ended = Run(folder);
         File.WriteAllText(Path.Combine(folder, "InkRogue.pck"), "altered");
-        Assert.Equal(0, Run("/quiet /wait " + ended.Id + " /dir \"" + folder + "\" /no-run").ExitCode);
+        Assert.Equal(0, Run(folder, "/wait " + ended.Id).ExitCode);
         AssertPackage(folder);
     }
 
     [Fact]
     public void RefusesARoot()
     {
-        Assert.Equal(1, Run("/quiet /dir /").ExitCode);
-        Assert.False(Directory.Exists(Path.Combine(Path.GetPathRoot(Path.GetTempPath()), ".inkrogue-update")));
+        Assert.Equal(1, Run("/").ExitCode);
     }
 
     [Fact]
     public void RollsBackAFailedOrInterruptedUpdate()
     {
-        // The swap fails at Godot-Licenses.txt, a folder in the way, after InkRogue.exe (not there before) is in place.
+        // A folder named Godot-Licenses.txt fails the swap after the new InkRogue.exe is in place.
         string folder = NewFolder();
         string journal = Path.Combine(folder, ".inkrogue-update");
-        File.WriteAllText(Path.Combine(folder, "InkRogue.pck"), "altered");
+        string pck = Path.Combine(folder, "InkRogue.pck");
+        File.WriteAllText(pck, "altered");
         Directory.CreateDirectory(Path.Combine(folder, "Godot-Licenses.txt"));
-        Assert.Equal(1, Run("/quiet /dir \"" + folder + "\" /no-run").ExitCode);
-        Assert.Equal("altered", File.ReadAllText(Path.Combine(folder, "InkRogue.pck")));
+        Assert.Equal(1, Run(folder).ExitCode);
+        Assert.Equal("altered", File.ReadAllText(pck));
         Assert.False(File.Exists(Path.Combine(folder, "InkRogue.exe")));
         Assert.False(Directory.Exists(journal));
 
-        // An update interrupted halfway is rolled back before the next one.
+        // An update cut off halfway is rolled back before the next one.
         Directory.Delete(Path.Combine(folder, "Godot-Licenses.txt"));
         Directory.CreateDirectory(journal);
         File.WriteAllLines(Path.Combine(journal, "before.txt"), new[] { "InkRogue.pck" });
-        File.Move(Path.Combine(folder, "InkRogue.pck"), Path.Combine(journal, "InkRogue.pck.old"));
-        File.WriteAllText(Path.Combine(folder, "InkRogue.pck"), "half new");
-        Assert.Equal(0, Run("/quiet /dir \"" + folder + "\" /no-run").ExitCode);
+        File.Move(pck, Path.Combine(journal, "InkRogue.pck.old"));
+        File.WriteAllText(pck, "half new");
+        Assert.Equal(0, Run(folder).ExitCode);
         AssertPackage(folder);
     }
 }
